@@ -1,0 +1,26 @@
+using System;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License.Infralution;
+
+#nullable disable
+
+/// <summary>
+/// Raised when SHA1-based license encryption is unavailable; the constructors mirror the three
+/// standard Exception constructors.
+/// </summary>
+public class SHA1EncryptionNotSupportedException : Exception
+{
+    public SHA1EncryptionNotSupportedException()
+    {
+    }
+
+    public SHA1EncryptionNotSupportedException(string message)
+        : base(message)
+    {
+    }
+
+    public SHA1EncryptionNotSupportedException(string message, Exception inner)
+        : base(message, inner)
+    {
+    }
+}
