@@ -20,7 +20,7 @@ internal partial class FileLicenseProvider : System.ComponentModel.LicenseProvid
 
     public static void InitializeSession(string settingsData) {
         ProtectedSettings settings = new ProtectedSettings();
-        settings.__n7251274eafa01bbf49e54d46(settingsData);
+        settings.LoadXml(settingsData);
         currentSession = settings;
     }
 

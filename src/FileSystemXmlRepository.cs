@@ -67,7 +67,7 @@ internal class FileSystemXmlRepository(
         var data = XmlHelper.GetBytesFromXml(element);
         // An existing file with the same name is overwritten.
         File.WriteAllBytes(path, data);
-        _logger.LogInformation($"Deleting {fileName} file {path} because serialization failed");
+        _logger.LogInformation($"Stored {fileName} file {path}");
     }
 
     private XElement? GetElementFromFile(FileSystemInfo fileSystemInfo)

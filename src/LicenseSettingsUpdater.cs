@@ -14,9 +14,9 @@ internal class LicenseSettingsUpdater(
     {
         // Only signed keys are checked against registered license data; any other kind skips
         // straight to validation, and an unknown signed key throws before any setting is touched.
-        if (licenseKey.Kind == LicenseKeyKind.Signed)
+        if (licenseKey.Kind == LicenseKind.Licensed)
         {
-            var license = licenseInfoSource.GetLicenseDetails(licenseKey.Key, licenseKey.Signature);
+            var license = licenseInfoSource.GetLicenseInfo(licenseKey.Key, licenseKey.Signature);
             if (license == null)
                 throw new InvalidOperationException(
                     "LicenseInformation not registered");

@@ -36,7 +36,7 @@ internal class LicenseStatusProvider
         if (licenseKey.Kind == LicenseKind.Trial)
             return LicenseInfo.Trial;
 
-        var licenseDetails = _licenseKeyDecryptor.LicenseKeyToJson(licenseKey.Key, licenseKey.Signature);
+        var licenseDetails = _licenseKeyDecryptor.GetLicenseInfo(licenseKey.Key, licenseKey.Signature);
 
         // A key whose details cannot be found is treated the same as having no licence.
         if (licenseDetails == null)

@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Server.Common.Security;
-using Oblatix.ManicTime.Server.System;
 
 namespace Oblatix.ManicTime.Server.Users;
 

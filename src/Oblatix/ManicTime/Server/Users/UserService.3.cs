@@ -25,7 +25,7 @@ public partial class UserService : IUserService
         // The license check runs for every call, even when the requested operation does not depend
         // on it.
         var usersOperationBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenicationType, currentUserId, isUserCountBelowLicenseLimit));
-        return usersOperationBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
+        return usersOperationBuilder.GetUserOperations(user).Contains(serverUserOperation);
     }
 
     public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
@@ -97,7 +97,7 @@ public partial class UserService : IUserService
                 // any remote email is cleared.
                 user = user.Update(
                         username: email,
-                        displayName: user.Name,
+                        displayName: user.DisplayName,
                         userKey: email,
                         remoteEmail: null);
                 break;
@@ -116,11 +116,11 @@ public partial class UserService : IUserService
                 throw new UserNotFoundException();
         }
 
-        if (user.Password != null)
+        if (user.PasswordHash != null)
         {
             // Only users that still have a stored password get it reset; both hashes come from
             // freshly generated tokens, so no earlier secret remains usable.
-            user = user.ResetPasswordHard(user.Password, SecretHasher.Hash(_tokenGenerator.Generate()), SecretHasher.Hash(_tokenGenerator.Generate()));
+            user = user.ResetPasswordHard(user.PasswordHash, SecretHasher.Hash(_tokenGenerator.Generate()), SecretHasher.Hash(_tokenGenerator.Generate()));
         }
         // Saved with CancellationToken.None rather than the caller's token, so once the username,
         // key and password fields are rebuilt, the save is not abandoned midway by a cancelled

@@ -59,7 +59,7 @@ namespace Oblatix.ManicTime.Server.Users
 						await _userDatabase.SaveAsync(
 							existingUser.Update(
 								username: userSource.Username ?? "",
-								name: existingUser.Name,
+								displayName: existingUser.DisplayName,
 								userKey: existingUser.UserKey,
 								passwordHash: null),
 							cancellationToken).ConfigureAwait(false);
@@ -80,7 +80,7 @@ namespace Oblatix.ManicTime.Server.Users
 				userType: userSource.UserType,
 				userKey: userSource.UserKey,
 				username: userSource.Username ?? "",
-				name: ssoUserDetails?.Name ?? "",
+				displayName: ssoUserDetails?.Name ?? "",
 				email: ssoUserDetails?.Email,
 				archiveId: null,
 				passwordHash: null,

@@ -23,7 +23,7 @@ public partial class UserService : IUserService
             {
                 var result = await GetOrCreateUserAsync(user, cancellationToken)
                     .ConfigureAwait(false);
-                serverUsers.Add(result.ServerUser);
+                serverUsers.Add(result.User);
             }
 
             return serverUsers.ToArray();
@@ -32,7 +32,7 @@ public partial class UserService : IUserService
 
     public async Task<bool> WhetherLicenseIsSatisfiedAsync(CancellationToken cancellationToken)
     {
-        var license = _licenseReader.Read();
+        var license = _licenseReader.GetStatus();
         // Archived users are left out, so only active users count against the license.
         var serverUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All with {IncludeArchived = false}, cancellationToken)
             .ConfigureAwait(false);
@@ -40,7 +40,7 @@ public partial class UserService : IUserService
         // Strict less-than: with MaxUsers = 10, nine active users pass and the tenth does not.
         // With no license the limit falls back to 1, so even zero users satisfy it but one does
         // not.
-        return serverUsers.Length < (license?.Limits.MaxUsers ?? 1);
+        return serverUsers.Length < (license?.FreeUpgradeLicense.MaxSeats ?? 1);
     }
 
     public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
@@ -88,7 +88,7 @@ public partial class UserService : IUserService
 
             foreach (var user in serverUsers.Where(a => a.Deleted))
             {
-                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+                await RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
             }
         }
     }

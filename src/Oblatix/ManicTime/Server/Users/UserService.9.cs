@@ -95,7 +95,7 @@ public partial class UserService : IUserService {
         // Returns null for an unknown user, a user without a stored lock secret, or a secret that
         // does not match, so the caller cannot tell these cases apart. The stored secret is read
         // back with ReadLockSecret before comparing to the plain value supplied.
-        if (serverUser == null || serverUser.LockSecret == null || SecretHasher.ReadLockSecret(serverUser.LockSecret) != manicTimeUser.LockSecret) {
+        if (serverUser == null || serverUser.LockSecret == null || SecretHasher.Decrypt(serverUser.LockSecret) != manicTimeUser.LockSecret) {
             return null;
         }
 

@@ -35,7 +35,7 @@ public partial class UserService : IUserService
 
         // Only the hash of the reset secret is stored; the plain secret stays on the incoming
         // object.
-        ServerUser updated = user.ForgetPassword(SecretHasher.GetHash(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
+        ServerUser updated = user.ForgetPassword(SecretHasher.Hash(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
 
         return await _userDatabase.SaveAsync(updated, cancellationToken).ConfigureAwait(false);
     }
@@ -57,7 +57,7 @@ public partial class UserService : IUserService
         // leaves a deleted user whose settings or timelines may remain.
         ServerUser deletedUser = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
 
-        await RemoveAllUserReferencesAsync(deletedUser, cancellationToken).ConfigureAwait(false);
+        await RemoveAllUserReferences(deletedUser, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
@@ -88,7 +88,7 @@ public partial class UserService : IUserService
     private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
     {
         // The null-conditional skips null entries in the returned timeline list.
-        IEnumerable<Shared.Timelines.Timeline> userTimelines = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(t => t?.UserId == userId);
+        IEnumerable<Shared.Timelines.Timeline> userTimelines = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(t => t?.OwnerId == userId);
         foreach (Shared.Timelines.Timeline timeline in userTimelines)
         {
             await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);

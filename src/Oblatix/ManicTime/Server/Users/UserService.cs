@@ -47,7 +47,7 @@ public partial class UserService : IUserService
     /// a fixed or advancing time.
     /// </summary>
     private readonly TimeProvider _timeProvider;
-    private readonly LicenseReader _licenseReader;
+    private readonly LicenseStatusProvider _licenseReader;
 
     /// <summary>
     /// Always true here, so callers that check this flag never hide user editing for this service.
@@ -108,6 +108,6 @@ public partial class UserService : IUserService
         // LicenseReader is the only dependency resolved from the service provider rather than
         // injected directly, so it must be registered in the container or construction fails;
         // GetRequiredService throws instead of returning null.
-        _licenseReader = serviceProvider.GetRequiredService<LicenseReader>();
+        _licenseReader = serviceProvider.GetRequiredService<LicenseStatusProvider>();
     }
 }

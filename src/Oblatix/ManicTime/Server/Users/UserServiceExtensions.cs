@@ -8,7 +8,7 @@ public static class UserServiceExtensions
 	{
 		// The user is sent as a one-item batch. Single throws unless the result holds exactly one
 		// entry.
-		var result = await userService.GetAllowedOperationsAsync([user], currentUserId, cancellationToken).ConfigureAwait(false);
+		var result = await userService.GetUsersOperationsAsync(currentUserId, [user], cancellationToken).ConfigureAwait(false);
 
 		return result.Single().Value;
 	}

@@ -16,6 +16,7 @@ public class WindowsUser : IUserSource
 	public string UserType => "Windows";
 	public string UserKey { get; }
 	public string Username { get; }
+	public string? FullName { get; init; }
 
 	public WindowsUser(string securityId, string username, Func<string, CancellationToken, Task<UserDetails>>? getUserDetailsBySidAsync = null)
 	{

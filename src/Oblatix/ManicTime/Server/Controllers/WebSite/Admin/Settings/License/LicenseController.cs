@@ -64,7 +64,7 @@ public class LicenseController : Controller
         try
         {
             var result =
-                _licenseDataProvider.IsLicenseActive(licenseName?.Trim(), licenseKey?.Trim());
+                _licenseDataProvider.GetLicenseInfo(licenseName?.Trim(), licenseKey?.Trim());
             if (result == null)
                 return LicenseCheckResult.InvalidLicenseKey;
             if (result.IsEnabled)

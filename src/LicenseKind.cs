@@ -1,0 +1,5 @@
+internal enum LicenseKind
+{
+    Trial,
+    Licensed
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.RequestThrottling;
+
+public enum HttpRequestType
+{
+    Api,
+    Js,
+    Other
+}

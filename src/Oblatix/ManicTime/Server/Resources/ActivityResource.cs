@@ -1,0 +1,12 @@
+namespace Oblatix.ManicTime.Server.Resources;
+
+public class ActivityResource
+{
+    public string? DisplayName { get; set; }
+    public DateTimeOffset? StartTime { get; set; }
+    public DateTimeOffset? EndTime { get; set; }
+    public bool? IsActive { get; set; }
+    public string? GroupId { get; set; }
+    public string? GroupListId { get; set; }
+    public string? TextData { get; set; }
+}

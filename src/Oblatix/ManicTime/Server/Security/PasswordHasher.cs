@@ -1,0 +1,21 @@
+using System.Security.Cryptography;
+using Microsoft.AspNetCore.Identity;
+
+namespace Oblatix.ManicTime.Server.Security;
+
+public class PasswordHasher
+{
+    private readonly PasswordHasher<object> _hasher = new();
+
+    public string HashPassword(string password) => _hasher.HashPassword(null!, password);
+
+    public bool VerifyPassword(string passwordHash, string password)
+    {
+        return _hasher.VerifyHashedPassword(null!, passwordHash, password) != PasswordVerificationResult.Failed;
+    }
+}
+
+public class TokenGenerator
+{
+    public string Generate() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+}
