@@ -1,3 +1,6 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
 namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
 
 public class ClientSettingsDto
@@ -14,6 +17,9 @@ public class ClientSettingsServerDto
 {
     public string? Url { get; set; }
     public string? Password { get; set; }
+
+    [JsonExtensionData]
+    public IDictionary<string, JToken>? Other { get; set; }
 
     public enum ClientValidStatus
     {
