@@ -18,12 +18,12 @@ public class ThrottlingRuleFilter{
 }
 
 /// <summary>
-/// Treats filters as the same when method and path match ignoring case.
+/// Treats filters as the same when type is equal and method and path match ignoring case.
 /// </summary>
 public class ThrottlingRuleFilterEquivalentComparer : IEqualityComparer<ThrottlingRuleFilter>{
     public bool Equals(ThrottlingRuleFilter? x, ThrottlingRuleFilter? y){
         return ReferenceEquals(x, y) ||
-            x is not null && y is not null
+            x is not null && y is not null && x.Type == y.Type
             && EqualIgnoringCase(x.Method, y.Method)
             && EqualIgnoringCase(x.Path, y.Path);
     }
