@@ -47,7 +47,8 @@ public class Program
         builder.Services.AddSingleton<IConfigureOptions<KeyManagementOptions>>(services => new ConfigureOptions<KeyManagementOptions>(options =>
             options.XmlRepository = new FileSystemXmlRepository(services.GetRequiredService<IGlobalAppSettingsSnapshot>(), services.GetRequiredService<ILoggerFactory>())));
         builder.Services.AddControllers().AddNewtonsoftJson();
-        builder.Services.AddApplicationInsightsTelemetry();
+        // Sampling is the one that ConfigureAppInsights sets up, so the adaptive one stays off.
+        builder.Services.AddApplicationInsightsTelemetry(options => options.EnableAdaptiveSampling = false);
         builder.Services.Configure<AppInsightsSamplingSettings>(builder.Configuration.GetSection("AppInsightsSampling"));
         builder.Services.AddAuthentication(UiRequestAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, UiRequestAuthenticationHandler>(UiRequestAuthenticationHandler.SchemeName, null);

@@ -89,9 +89,8 @@ public class ThrottlingTests
     }
 
     [Theory]
-    [InlineData("/ui-api/license", HttpRequestType.Api)]
+    [InlineData("/ui-api/license", HttpRequestType.Js)]
     [InlineData("/api/client.js", HttpRequestType.Api)]
-    [InlineData("/scripts/app.JS", HttpRequestType.Js)]
     [InlineData("/apix", HttpRequestType.Other)]
     public void Create_ClassifiesPath_AnonymousIsUser0(string path, HttpRequestType type)
     {

@@ -5,15 +5,12 @@ namespace Oblatix.ManicTime.Server.Controllers.Api;
 public static class ApiHelper
 {
     /// <summary>
-    /// Requests to the api and ui-api routes.
+    /// Requests of the clients' api routes.
     /// </summary>
-    public static bool IsApiRequest(HttpRequest request)
-    {
-        return request.Path.StartsWithSegments("/api") || request.Path.StartsWithSegments("/ui-api");
-    }
+    public static bool IsApiRequest(HttpRequest request) => request.Path.StartsWithSegments("/api");
 
-    public static bool IsJavascriptRequest(HttpRequest request)
-    {
-        return request.Path.Value?.EndsWith(".js", StringComparison.OrdinalIgnoreCase) == true;
-    }
+    /// <summary>
+    /// Requests that the web site's scripts make to the ui-api routes.
+    /// </summary>
+    public static bool IsJavascriptRequest(HttpRequest request) => request.Path.StartsWithSegments("/ui-api");
 }
