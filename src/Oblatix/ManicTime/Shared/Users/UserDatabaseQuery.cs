@@ -2,6 +2,7 @@ namespace Oblatix.ManicTime.Shared.Users;
 
 /// <summary>
 /// Which users to read. All includes archived users and leaves out those marked as deleted.
+/// User keys match with case ignored.
 /// </summary>
 public record UserDatabaseQuery
 {
@@ -22,7 +23,7 @@ public record UserDatabaseQuery
     public bool Matches(ServerUser user)
     {
         return (UserType == null || user.UserType == UserType)
-            && (UserKey == null || user.UserKey == UserKey)
+            && (UserKey == null || string.Equals(user.UserKey, UserKey, StringComparison.OrdinalIgnoreCase))
             && (UserIds == null || UserIds.Contains(user.UserId))
             && (IncludeArchived || !user.Archived)
             && (IncludeMarkedAsDeleted || !user.Deleted);
