@@ -7,7 +7,7 @@ namespace Oblatix.ManicTime.Shared.Profiling;
 /// </summary>
 public static class Profiler
 {
-    private static readonly ActivitySource Source = new("Oblatix.Profiler");
+    private static readonly ActivitySource Source = new("Server.Profiler");
 
     public static IDisposable? Task(string name, object? data = null)
     {
