@@ -46,5 +46,20 @@ public class JsonFileStore<T>
 
     public Task<T[]> GetAllAsync() => Task.FromResult(Load().ToArray());
 
+    /// <summary>
+    /// Replaces the stored item that isSame matches, or adds it; prepare gets the stored items
+    /// first, for example to give a new item the next id.
+    /// </summary>
+    public Task<T> SaveAsync(Func<List<T>, T> prepare, Func<T, T, bool> isSame)
+    {
+        return Task.FromResult(Update(items =>
+        {
+            var item = prepare(items);
+            items.RemoveAll(i => isSame(i, item));
+            items.Add(item);
+            return item;
+        }));
+    }
+
     public Task RemoveAllAsync(Predicate<T> match) => Task.FromResult(Update(items => items.RemoveAll(match)));
 }

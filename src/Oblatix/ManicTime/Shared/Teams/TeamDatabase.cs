@@ -31,14 +31,9 @@ public class TeamDatabase
 
     public Task<Team> SaveAsync(Team team, CancellationToken cancellationToken)
     {
-        return Task.FromResult(_store.Update(teams =>
-        {
-            if (team.TeamId == 0)
-                team = team with { TeamId = teams.Select(t => t.TeamId).DefaultIfEmpty().Max() + 1 };
-            teams.RemoveAll(t => t.TeamId == team.TeamId);
-            teams.Add(team);
-            return team;
-        }));
+        return _store.SaveAsync(
+            teams => team.TeamId == 0 ? team with { TeamId = teams.Select(t => t.TeamId).DefaultIfEmpty().Max() + 1 } : team,
+            (a, b) => a.TeamId == b.TeamId);
     }
 }
 

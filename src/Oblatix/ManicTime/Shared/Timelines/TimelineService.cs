@@ -32,15 +32,8 @@ public class TimelineService(GlobalAppSettings globalAppSettings, ILogger<Timeli
 
     public Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken) => _store.GetAllAsync();
 
-    public Task SaveTimelineAsync(Timeline timeline, CancellationToken cancellationToken)
-    {
-        return Task.FromResult(_store.Update(timelines =>
-        {
-            timelines.RemoveAll(t => t.TimelineKey == timeline.TimelineKey);
-            timelines.Add(timeline);
-            return timeline;
-        }));
-    }
+    public Task SaveTimelineAsync(Timeline timeline, CancellationToken cancellationToken) =>
+        _store.SaveAsync(_ => timeline, (a, b) => a.TimelineKey == b.TimelineKey);
 
     public async Task DeleteTimelineAsync(string timelineKey, string reason, int? deletedByUserId, CancellationToken cancellationToken)
     {

@@ -27,16 +27,9 @@ public class UserDatabase : IUserDatabase
 
     public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken)
     {
-        return Task.FromResult(_store.Update(users =>
-        {
-            if (user.UserId == 0)
-            {
-                user = user with { UserId = users.Select(u => u.UserId).DefaultIfEmpty().Max() + 1 };
-            }
-            users.RemoveAll(u => u.UserId == user.UserId);
-            users.Add(user);
-            return user;
-        }));
+        return _store.SaveAsync(
+            users => user.UserId == 0 ? user with { UserId = users.Select(u => u.UserId).DefaultIfEmpty().Max() + 1 } : user,
+            (a, b) => a.UserId == b.UserId);
     }
 
     public Task DeleteAsync(int userId, CancellationToken cancellationToken)

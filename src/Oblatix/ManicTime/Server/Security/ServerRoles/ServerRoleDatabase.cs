@@ -27,15 +27,7 @@ public class ServerRoleDatabase
 
     public Task<ServerRole[]> GetAllAsync(CancellationToken cancellationToken) => _store.GetAllAsync();
 
-    public Task SaveAsync(ServerRole role, CancellationToken cancellationToken)
-    {
-        return Task.FromResult(_store.Update(roles =>
-        {
-            roles.RemoveAll(r => r.Id == role.Id);
-            roles.Add(role);
-            return role;
-        }));
-    }
+    public Task SaveAsync(ServerRole role, CancellationToken cancellationToken) => _store.SaveAsync(_ => role, (a, b) => a.Id == b.Id);
 
     public async Task<Operation[]> GetOperationsForUserAsync(int userId, CancellationToken cancellationToken)
     {
