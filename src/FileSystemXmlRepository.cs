@@ -81,10 +81,9 @@ internal class FileSystemXmlRepository(
         }
         catch (Exception err)
         {
-            // An unreadable file is deleted, so its key is lost for good instead of failing every
-            // later read.
-            _logger.LogError(err, "Failed to read or parse {path}. Removing corrupt file.", filePath);
-            File.Delete(filePath);
+            // An unreadable file is skipped and kept, so a key file that is locked or still being
+            // written is read again later.
+            _logger.LogError(err, "Failed to read or parse {path}. Skipping the file.", filePath);
             return null;
         }
     }

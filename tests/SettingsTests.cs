@@ -73,6 +73,8 @@ public class SettingsTests
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync(Shots)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync(Shots + "?screenshotsEnabled=true", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/setup/checkUser?clientUsername=plain@x.com")).StatusCode);
     }
 
     [Fact]

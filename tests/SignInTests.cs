@@ -149,13 +149,13 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task UnreadableKeyFileIsDeleted()
+    public async Task UnreadableKeyFileIsSkippedAndKept()
     {
         using var app = new ServerApp();
         app.WriteFile("https-keydir/broken.xml", "not xml");
 
         Assert.Equal(HttpStatusCode.NoContent, (await app.CreateAdminClient().GetAsync("/ui-api/license")).StatusCode);
-        Assert.False(File.Exists(Path.Combine(app.DataDir, "https-keydir", "broken.xml")));
+        Assert.True(File.Exists(Path.Combine(app.DataDir, "https-keydir", "broken.xml")));
     }
 
     [Theory]

@@ -138,6 +138,8 @@ public class UserServiceTests
             Assert.True(Verify(app, user, "Pass-1") && local.Token != user.Token);
             Assert.Equal("bad", (await Stored(app, locked.UserId)).MailError);
             Assert.True(await Stored(app, windows.UserId) is { RemoteEmail: "win@x.io", IsActive: 0 });
+            await app.Get<UserService>().ChangeUserIsActiveStateAsync(windows, default);
+            Assert.Equal(1, (await Stored(app, windows.UserId)).IsActive);
         }
     }
 

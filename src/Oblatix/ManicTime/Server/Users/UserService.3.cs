@@ -76,8 +76,8 @@ public partial class UserService : IUserService
             return null;
         }
 
-        // Always deactivates, whatever the current state.
-        var updatedServerUser = existingUser.Deactivate();
+        // An active user is deactivated, an inactive one activated.
+        var updatedServerUser = existingUser.IsActive == 0 ? existingUser with { IsActive = 1 } : existingUser.Deactivate();
         return await _userDatabase.SaveAsync(updatedServerUser, cancellationToken).ConfigureAwait(false);
     }
 

@@ -70,7 +70,7 @@ public class WindowsUserFinder : IWindowsUserFinder
 		try
 		{
 			using var context = new PrincipalContext(contextType);
-			var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
+			using var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
 			
 			if (userPrincipal != null)
 			{

@@ -63,6 +63,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
         [HttpGet("checkUser")]
         public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.Download);
             if (String.IsNullOrEmpty(clientUsername))
                 return ClientValidStatus.Invalid;
 
@@ -107,6 +108,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
         [HttpPost("")]
         public object Post(CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.Download);
             Response.ContentType = MediaTypes.ApplicationJson;
 
             Response.Headers.Append(
