@@ -56,7 +56,7 @@ public class ExtendedSamplingTelemetryProcessor : ITelemetryProcessor
         // A null or empty category list never excludes anything.
         if (_excludedCategories?.Any() is true)
         {
-            if (telemetry is ISupportProperties telementrySupportingProperties && telementrySupportingProperties.Properties.TryGetValue("CategoryName", out string? categoryName) && string.IsNullOrWhiteSpace(categoryName) is false)
+            if (telemetry is ISupportProperties telemetrySupportingProperties && telemetrySupportingProperties.Properties.TryGetValue("CategoryName", out string? categoryName) && string.IsNullOrWhiteSpace(categoryName) is false)
             {
                 // Prefix match ignoring case, so "Oblatix" also keeps "oblatix.ManicTime.Server";
                 // items without a non-blank CategoryName are never kept by category.

@@ -42,19 +42,19 @@ public static class LegacyEntityTextDataHelper
     }
 
     public static string? GetTextDataFromActivity(string schemaName, string entityTypeName,
-        int? relactedActivityId, string? activityNotes, System.Dynamic.ExpandoObject? other) =>
-        GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+        int? relatedActivityId, string? activityNotes, System.Dynamic.ExpandoObject? other) =>
+        GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
 
     public static string? GetTextDataFromGroup(string schemaName, string entityTypeName,
         System.Dynamic.ExpandoObject? other) =>
         GetTextData(schemaName, entityTypeName, null, null, other);
 
     private static string? GetTextData(string schemaName, string entityTypeName,
-        int? relactedActivityId, string? activityNotes, System.Dynamic.ExpandoObject? other)
+        int? relatedActivityId, string? activityNotes, System.Dynamic.ExpandoObject? other)
     {
         // With nothing to store the result is null rather than an empty root element.
         if ((other == null || !other.Any()) &&
-            !relactedActivityId.HasValue && activityNotes is null)
+            !relatedActivityId.HasValue && activityNotes is null)
         {
             return null;
         }
@@ -68,9 +68,9 @@ public static class LegacyEntityTextDataHelper
         // The related id and notes are appended after the other values, so a key of the same name
         // already in other is written twice.
         IEnumerable<KeyValuePair<string, object?>> all = other ?? Enumerable.Empty<KeyValuePair<string, object?>>();
-        if (relactedActivityId.HasValue)
+        if (relatedActivityId.HasValue)
             all = all.Append(new KeyValuePair<string, object?>("RelatedActivityId",
-                relactedActivityId.Value));
+                relatedActivityId.Value));
         if (activityNotes != null)
             all = all.Append(new KeyValuePair<string, object?>("Notes", activityNotes));
 

@@ -36,7 +36,7 @@ public class ThrottlingRuleFilterEquivalentComparer : IEqualityComparer<Throttli
     /// <summary>
     /// Two nulls are equal; a null and a non-null value never are.
     /// </summary>
-    private static bool EqualIgnoringCase(string?  a, string? c){
-        return a is null && c is null || a is not null && c is not null && a.Equals(c, StringComparison.OrdinalIgnoreCase);
+    private static bool EqualIgnoringCase(string? a, string? b){
+        return a is null && b is null || a is not null && b is not null && a.Equals(b, StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -19,12 +19,12 @@ public partial class UserService : IUserService
         int currentUserId,
         CancellationToken cancellationToken)
     {
-        var authenicationType = _globalAppSettings.GetSnapshot().AuthenticationType();
+        var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
         var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 
         // The license check runs for every call, even when the requested operation does not depend
         // on it.
-        var usersOperationBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenicationType, currentUserId, isUserCountBelowLicenseLimit));
+        var usersOperationBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserCountBelowLicenseLimit));
         return usersOperationBuilder.GetUserOperations(user).Contains(serverUserOperation);
     }
 

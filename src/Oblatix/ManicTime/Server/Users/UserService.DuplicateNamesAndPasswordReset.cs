@@ -23,10 +23,10 @@ namespace Oblatix.ManicTime.Server.Users
                         .GroupBy(a => a.Username, StringComparer.OrdinalIgnoreCase)
                         .ToDictionary(a => a.Key, a => a.ToArray())
                         .Where(a => a.Value.Length > 1);
-                foreach (var (lowerCaseName, serverUserWithDuplicateNames) in usersWithDuplicateNames)
+                foreach (var (username, serverUserWithDuplicateNames) in usersWithDuplicateNames)
                 {
                     var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"
-                        ? _windowsUserFinder.Find(lowerCaseName)
+                        ? _windowsUserFinder.Find(username)
                         : null;
                     // If several duplicates share the Windows full name, SingleOrDefault throws.
                     // If none match, the first user in the group keeps the name.
@@ -43,11 +43,11 @@ namespace Oblatix.ManicTime.Server.Users
                         // The first rename gets "_old", and later ones get "_old1", "_old2" and so
                         // on, counting in the order the group was read. The original casing of
                         // each username is kept.
-                        var row = serverUser.Username + "_old" + (counter == 0 ? "" : $"{counter}");
-                        await _userDatabase.SaveAsync(serverUser.Update(row, serverUser.DisplayName, serverUser.UserKey), cancellationToken).ConfigureAwait(false);
+                        var newUsername = serverUser.Username + "_old" + (counter == 0 ? "" : $"{counter}");
+                        await _userDatabase.SaveAsync(serverUser.Update(newUsername, serverUser.DisplayName, serverUser.UserKey), cancellationToken).ConfigureAwait(false);
                         counter++;
 
-                        ApplicationLog.WriteInfo($"User with id {serverUser.UserId} renamed from {serverUser.Username} to {row}.");
+                        ApplicationLog.WriteInfo($"User with id {serverUser.UserId} renamed from {serverUser.Username} to {newUsername}.");
                     }
                 }
             }

@@ -20,7 +20,7 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task RemoveAllExpiredPasswordResetsAsync(
             CancellationToken cancellationToken)
         {
-            using var pr = Profiler.Task("UserService.RemoveAllExpiredPasswordResetsAsync");
+            using var _ = Profiler.Task("UserService.RemoveAllExpiredPasswordResetsAsync");
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken).ConfigureAwait(false);
             // A user counts as expired only with both a secret and a reset date; strictly more
             // than one day must have passed, so a reset made 24 hours ago exactly stays. The clock

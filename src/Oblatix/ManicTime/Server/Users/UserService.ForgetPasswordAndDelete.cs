@@ -19,7 +19,7 @@ public partial class UserService : IUserService
 {
     public async Task<ServerUser?> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {
-        using var _1 = Profiler.Task("UserService.ForgetPasswordAsync", null);
+        using var _ = Profiler.Task("UserService.ForgetPasswordAsync", null);
 
         if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret) || !manicTimeUser.PasswordResetDate.HasValue)
             throw new ArgumentException("ForgetPassword arguments are missing.");
@@ -42,7 +42,7 @@ public partial class UserService : IUserService
 
     public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
     {
-        using var _1 = Profiler.Task("UserService.Delete", null);
+        using var _ = Profiler.Task("UserService.Delete", null);
 
         ServerUser[] users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
 

@@ -117,11 +117,11 @@ namespace Oblatix.ManicTime.Server.Users
 
 			foreach (var userSource in userSources)
 			{
-				var resolvedTablesResult = await this.GetOrCreateUserAsync(
+				var result = await this.GetOrCreateUserAsync(
 					userSource: userSource,
 					cancellationToken: cancellationToken).ConfigureAwait(false);
 
-				res.Add(resolvedTablesResult.User);
+				res.Add(result.User);
 			}
 
 			return res.ToArray();

@@ -23,7 +23,7 @@ public partial class UserService : IUserService
   /// </summary>
   private async Task RemoveAllUserReferences(ServerUser user, CancellationToken cancellationToken)
   {
-    using var t = Profiler.Task("UserService.RemoveAllUserReferences", null);
+    using var _ = Profiler.Task("UserService.RemoveAllUserReferences", null);
     // The steps inside this block run under the removed user's context and user settings scope.
     // The team, settings and assignment steps below run after it is disposed.
     using (var scope = _userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopes.User(user.UserId))))
@@ -69,15 +69,15 @@ public partial class UserService : IUserService
 
     await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
     // Delete from settings
-    using (var g = await _globalAppSettings.GetUpdaterAsync(new[] { new SettingsScope("User", user.UserId.ToString()) }, cancellationToken: cancellationToken).ConfigureAwait(false))
+    using (var updater = await _globalAppSettings.GetUpdaterAsync(new[] { new SettingsScope("User", user.UserId.ToString()) }, cancellationToken: cancellationToken).ConfigureAwait(false))
     {
-      foreach (var rootKey in g.GetAllRootKeys())
-        g.Delete(rootKey);
+      foreach (var rootKey in updater.GetAllRootKeys())
+        updater.Delete(rootKey);
 
       // Runs before the commit, so it is saved in the same commit as the root-key deletes.
-      g.CollectUserEmailReportGarbage(user.UserId, _logger, _timeProvider);
+      updater.CollectUserEmailReportGarbage(user.UserId, _logger, _timeProvider);
 
-      await g.CommitAsync(cancellationToken).ConfigureAwait(false);
+      await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 
     // Delete from assignment overrides

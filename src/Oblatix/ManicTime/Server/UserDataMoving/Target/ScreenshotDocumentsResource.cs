@@ -4,19 +4,17 @@ public class ScreenshotDocumentsResource
 {
 	public string OpenIdConnectUserId { get; set; } = null!;
 
-	public string? EnvironmentId { get; set; } = null!;
+	public string? EnvironmentId { get; set; }
 
 	public DateTimeOffset ScreenshotTime { get; set; }
 
 	public long Sequence { get; set; }
 
-	public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence)
+	public static ScreenshotDocumentsResource Create(string openIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence)
 	{
-		// In this initializer, the left OpenIdConnectUserId is the property and the right one is
-		// the parameter.
 		return new ScreenshotDocumentsResource
 		{
-			OpenIdConnectUserId = OpenIdConnectUserId,
+			OpenIdConnectUserId = openIdConnectUserId,
 			EnvironmentId = environmentId,
 			ScreenshotTime = screenshotTime,
 			Sequence=sequence,
