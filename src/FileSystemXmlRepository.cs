@@ -32,14 +32,12 @@ internal class FileSystemXmlRepository(
 
         // Only top-level *.xml files are read; files that fail to load come back null and are
         // dropped from the result.
-        var elementsFromFiles = keyDirectory
+        return keyDirectory
             .EnumerateFileSystemInfos("*.xml", System.IO.SearchOption.TopDirectoryOnly)
             .Select(GetElementFromFile)
             .Where(e => e is not null)
             .Cast<XElement>()
             .ToArray();
-
-        return elementsFromFiles;
     }
 
     public void StoreElement(XElement element, string fileName)
@@ -61,9 +59,7 @@ internal class FileSystemXmlRepository(
             keyDirectory.Create();
         }
 
-        var path = null as string;
-
-        path = Path.Combine(keyDirectory.FullName, fileName + ".xml");
+        var path = Path.Combine(keyDirectory.FullName, fileName + ".xml");
         var data = XmlHelper.GetBytesFromXml(element);
         // An existing file with the same name is overwritten.
         File.WriteAllBytes(path, data);
@@ -76,8 +72,7 @@ internal class FileSystemXmlRepository(
         try
         {
             var data = File.ReadAllBytes(filePath);
-            var xml = XmlHelper.BytesToXml(data);
-            return xml;
+            return XmlHelper.BytesToXml(data);
         }
         catch (Exception err)
         {

@@ -34,7 +34,7 @@ public partial class UserService : IUserService
         var user = (ManicTimeUser)manicTimeUser;
         if (string.IsNullOrEmpty(user.LockSecret) ||
             string.IsNullOrEmpty(user.Username) ||
-            user.ValidateEmail() == false)
+            !user.ValidateEmail())
         {
             throw new ArgumentException("CreateUser arguments are invalid or missing.");
         }
@@ -62,8 +62,7 @@ public partial class UserService : IUserService
             newUser = newUser.Archive();        
         }
 
-        var serverUser = await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
-        return serverUser;
+        return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<ServerUser> ChangeUserIsActiveStateAsync(ServerUser serverUser, CancellationToken cancellationToken)

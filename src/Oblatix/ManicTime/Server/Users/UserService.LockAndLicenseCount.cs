@@ -71,9 +71,7 @@ public partial class UserService : IUserService
             // user.
             var lockedUser = serverUser.Lock(SecretHasher.Hash(mtUser.LockSecret));
 
-            var result = await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
-
-            return result;
+            return await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
         }
     }
 

@@ -69,7 +69,7 @@ public partial class UserService : IUserService
 
     await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
     // Delete from settings
-    using (var updater = await _globalAppSettings.GetUpdaterAsync(new[] { new SettingsScope("User", user.UserId.ToString()) }, cancellationToken: cancellationToken).ConfigureAwait(false))
+    using (var updater = await _globalAppSettings.GetUpdaterAsync(SettingsScopes.User(user.UserId), cancellationToken: cancellationToken).ConfigureAwait(false))
     {
       foreach (var rootKey in updater.GetAllRootKeys())
         updater.Delete(rootKey);

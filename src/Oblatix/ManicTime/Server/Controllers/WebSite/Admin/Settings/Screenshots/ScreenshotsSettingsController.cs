@@ -53,7 +53,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Screenshot
             _authorizationTokenAccessor.Token.AssertAuthorized(Operation.Delete);
             if (_appSettingsSnapshot.AuthenticationType() != "OpenIdConnect")
             {
-                if (screenshotsEnabled == true)
+                if (screenshotsEnabled)
                 {
                     using var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
                     updater.SetScreenshotsSettings(new ScreenshotsSettings(true, isPathDefault ? null : path,null,
